@@ -241,7 +241,7 @@ public static class UserEndpoints
             }
             // Block hides status both ways: the blocked user now sees me offline.
             await hub.Clients.User(id.ToString())
-                .SendAsync("Presence", new PresenceDto(me, Presence.Offline));
+                .SendAsync("Presence", new PresenceDto(me, Presence.Offline, null));
             return Results.Ok();
         });
 

@@ -43,11 +43,17 @@ public class ChatHub : Hub
     public override async Task OnDisconnectedAsync(Exception? exception)
     {
         var me = Me;
-        bool gone = _tracker.Disconnect(Context.ConnectionId, out _);
+        bool gone = _tracker.Disconnect(me, Context.ConnectionId);
         _log.LogInformation("Disconnected {User} ({Conn})", Context.User.Name(), Context.ConnectionId);
         if (gone)
         {
-            if (_tracker.IsOnline(me)) await _notifier.BroadcastAsync(me);
+            // The last connection has closed: this is when the user was last seen.
+            if (await _db.Users.FindAsync(me) is { } user)
+            {
+                user.LastSeenUtc = DateTime.UtcNow;
+                await _db.SaveChangesAsync();
+            }
+            await _notifier.BroadcastAsync(me);
         }
         await base.OnDisconnectedAsync(exception);
     }

@@ -152,7 +152,7 @@ public class PresenceTracker
         // Read without the lock; a missing entry means no live connections.
         if (!_map.TryGetValue(userId, out var entry)) return Presence.Offline;
 
-        return entry.Away ? Presence.Away : Presence.Available;
+        return entry.Away ? Presence.Away : Presence.Online;
 
     }
 

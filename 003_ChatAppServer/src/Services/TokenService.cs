@@ -113,6 +113,17 @@ public class TokenService
 
 
 
+public static class ApiClaims
+
+{
+
+    /// <summary>The user's id, as TokenService writes it.</summary>
+    public const string Id = ClaimTypes.NameIdentifier;
+
+}
+
+
+
 public static class ClaimsExtensions
 
 {
