@@ -35,7 +35,7 @@ public class ApiClient
     /// <summary>Raised when the server rejects the token.</summary>
     public event Action Unauthorized;
 
-    public void Configure(string baseUrl, string token)
+    public void Configure(string baseUrl, string token = null)
     {
         // Trimming lets paths that begin with "/" join without doubling the slash.
         BaseUrl = baseUrl.TrimEnd('/');
@@ -53,7 +53,7 @@ public class ApiClient
     public Task<T> GetAsync<T>(string path) => SendAsync<T>(HttpMethod.Get, path, null);
     public Task<T> PostAsync<T>(string path, object body) => SendAsync<T>(HttpMethod.Post, path, body);
     public Task<T> PutAsync<T>(string path, object body) => SendAsync<T>(HttpMethod.Put, path, body);
-    public Task PostAsync(string path, object body) => SendAsync<object>(HttpMethod.Post, path, body, readBody: false);
+    public Task PostAsync(string path, object body = null) => SendAsync<object>(HttpMethod.Post, path, body, readBody: false);
     public Task DeleteAsync(string path) => SendAsync<object>(HttpMethod.Delete, path, null, readBody: false);
 
     /// <summary>Downloads raw bytes from an API path; null on failure.</summary>
@@ -89,24 +89,25 @@ public class ApiClient
         return await SendRawAsync<MeDto>(req, true);
     }
 
-    private Task<T> SendAsync<T>(HttpMethod method, string path, object body, bool readBody = true)
+    public Task<T> SendAsync<T>(HttpMethod method, string path, object body, CancellationToken ct = default, bool readBody = true)
     {
         var req = new HttpRequestMessage(method, Url(path));
         if (body is not null)
         {
             req.Content = JsonContent.Create(body, body.GetType(), options: _json);
         }
-        return SendRawAsync<T>(req, readBody);
+        return SendRawAsync<T>(req, readBody, ct);
     }
 
-    private async Task<T> SendRawAsync<T>(HttpRequestMessage req, bool readBody)
+    private async Task<T> SendRawAsync<T>(HttpRequestMessage req, bool readBody, CancellationToken ct = default)
     {
         HttpResponseMessage res;
         try
         {
-            res = await _http.SendAsync(req);
+            res = await _http.SendAsync(req, ct);
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        // A cancelled transfer stays a cancellation, not a network error.
+        catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException) && !ct.IsCancellationRequested)
         {
             throw new ApiException("Cannot reach the server. Check your internet connection.");
         }

@@ -316,29 +316,19 @@ public sealed class TransferManager
 
     private async Task UploadAsync(TransferJob job, MessageViewModel vm, CancellationToken ct)
     {
-        // Captured before hashing and sending so the message's time reflects when the user sent
-        // it.
-        var uploadStarted = DateTime.UtcNow;
         // The hash is sent with the init request so the receiver can verify the file; progress
         // during hashing reuses the bar.
         var sha = await HashFileAsync(job.LocalPath, job.Size, p => vm.Progress = p, ct);
 
-        var init = await _api.SendAsync<FileInitResponse>(HttpMethod.Post, "/api/files", new FileInitRequest
-        {
-            PeerId = job.PeerId,
-            FileName = job.FileName,
-            Size = job.Size,
-            Sha256 = sha,
-            ExpireHours = 24,
-        }, ct);
+        var init = await _api.SendAsync<FileInitResponse>(HttpMethod.Post, "/api/files/init",
+            new FileInitRequest(job.PeerId, job.FileName, job.Size, sha, job.MessageId), ct);
         job.FileId = init.FileId;
 
         if (!await SendChunksAsync(job, vm, init, ct))
             return;
 
-        await _api.SendAsync(HttpMethod.Post, $"/api/files/{init.FileId}/complete", null, ct);
-        var msg = await _api.SendAsync<MessageDto>(HttpMethod.Post, $"/api/conversations/{job.PeerId}/file-message",
-            new FileMessageRequest { FileId = init.FileId, Caption = FileNames.Caption(job.FileName), SentAt = uploadStarted.ToLocalTime() }, ct);
+        // Completing creates the file message on the server.
+        var msg = await _api.SendAsync<MessageDto>(HttpMethod.Post, $"/api/files/{init.FileId}/complete", null, ct);
         UploadCompleted?.Invoke(vm, msg);
     }
 
@@ -365,7 +355,7 @@ public sealed class TransferManager
             content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/octet-stream");
             using var res = await _api.Transfer.PutAsync(_api.Url($"/api/files/{init.FileId}/chunks/{i}"), content, ct);
             // Conflict means the server already holds every chunk, so the caller skips the
-            // complete and file-message calls.
+            // complete call.
             if (res.StatusCode == System.Net.HttpStatusCode.Conflict) return false;
             if (!res.IsSuccessStatusCode) await ThrowForStatus(res);
             meter.Add(len);
@@ -382,7 +372,7 @@ public sealed class TransferManager
         // offset to ask the server for.
         long resumeFrom = File.Exists(partPath) ? new FileInfo(partPath).Length : 0;
 
-        using var req = new HttpRequestMessage(HttpMethod.Get, _api.Url($"/api/files/{job.FileId}/content"));
+        using var req = new HttpRequestMessage(HttpMethod.Get, _api.Url($"/api/files/{job.FileId}/download"));
         req.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(resumeFrom, null);
         using var res = await _api.Transfer.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
         // The range no longer fits what the server has, so the partial data is useless and
@@ -393,6 +383,8 @@ public sealed class TransferManager
             throw new FatalTransferException("The file is no longer available on the server.");
         }
         if (!res.IsSuccessStatusCode) await ThrowForStatus(res);
+        // A download started from the Files window knows no checksum: take the one the server sends.
+        job.Sha256 ??= res.Headers.TryGetValues("X-File-Sha256", out var sha) ? sha.First() : null;
 
         var serverSize = res.Content.Headers.ContentLength ?? (job.Size - resumeFrom);
         // A server that ignores the Range header answers 200 with the whole file, so the part file

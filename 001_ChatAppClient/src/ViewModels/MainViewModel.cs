@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
-using ChatApp.Client.Security;
 using ChatApp.Client.Services;
 using ChatApp.Shared;
 

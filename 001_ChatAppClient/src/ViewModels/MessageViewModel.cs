@@ -10,11 +10,11 @@ namespace ChatApp.Client.ViewModels;
 /// </summary>
 public class MessageViewModel : ObservableObject
 {
-    public MessageViewModel(Guid id, Guid peerId, bool isMine)
+    public MessageViewModel(Guid id, Guid peerId, bool mine)
     {
         Id = id;
         PeerId = peerId;
-        IsMine = isMine;
+        IsMine = mine;
     }
 
     public Guid Id { get; }

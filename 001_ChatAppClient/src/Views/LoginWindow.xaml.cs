@@ -116,7 +116,7 @@ public partial class LoginWindow : Window
                     new LoginRequest(LoginUser.Text.Trim(), LoginPassword.Password));
                 TokenStore.Save(reply.Token);
                 _signedIn = true;
-                App.StartSession(reply.Token, reply.Me, launchedAtStartup: false);
+                App.StartSession(reply.Token, reply.Me);
                 Close();
             }
             catch (ApiException ex) when (ex.Message.StartsWith("NOT_VERIFIED"))

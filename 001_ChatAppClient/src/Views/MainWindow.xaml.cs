@@ -345,7 +345,7 @@ public partial class MainWindow : Window
     {
         if (Msg(sender) is { } m)
         {
-            var error = await _vm.DeleteMessageAsync(m, forEveryone: false);
+            var error = await _vm.DeleteMessageAsync(m, forAll: false);
             if (error != null) MessageBox.Show(this, error, "ChatApp");
         }
     }
@@ -356,7 +356,7 @@ public partial class MainWindow : Window
         var r = MessageBox.Show(this, "Delete this message for everyone?", "Delete message",
             MessageBoxButton.YesNo);
         if (r != MessageBoxResult.Yes) return;
-        var error = await _vm.DeleteMessageAsync(m, forEveryone: true);
+        var error = await _vm.DeleteMessageAsync(m, forAll: true);
         if (error != null) MessageBox.Show(this, error, "ChatApp");
     }
 

@@ -219,7 +219,7 @@ public partial class SettingsWindow : Window
     {
         // The window closes before the session ends.
         Close();
-        App.EndSession(null, signedOutByUser: true);
+        App.EndSession(null, callServer: true);
     }
 
     private async void DeleteAccount_Click(object sender, RoutedEventArgs e)
@@ -243,7 +243,7 @@ public partial class SettingsWindow : Window
         {
             await App.Api.PostAsync("/api/me/delete", new DeleteAccountRequest(CurrentPassword.Password));
             Close();
-            App.EndSession("Your account has been deleted.", signedOutByUser: false);
+            App.EndSession("Your account has been deleted.", callServer: false);
         }
         catch (ApiException ex) { Error(ex.Message); }
     }
