@@ -20,12 +20,6 @@ public class ChatDbContext : DbContext
 
     protected override void OnModelCreating(ModelBuilder b)
     {
-        b.Entity<User>().HasIndex(u => u.NormalizedUserName).IsUnique();
-        b.Entity<User>().HasIndex(u => u.Email);
-        b.Entity<User>().HasIndex(u => u.Phone);
-        b.Entity<Message>().HasIndex(m => new { m.ReceiverId, m.SenderId, m.SentUtc });
-        b.Entity<Message>().HasIndex(m => new { m.SenderId, m.ReceiverId, m.SentUtc });
-        b.Entity<StoredFile>().HasIndex(f => new { f.SenderId, f.ClientMessageId });
         b.Entity<Setting>().HasKey(s => s.Key);
         b.Entity<Contact>().HasKey(c => new { c.OwnerId, c.ContactUserId });
         b.Entity<Block>().HasKey(x => new { x.BlockerId, x.BlockedId });

@@ -10,10 +10,9 @@ public static class Mapping
 
     /// <summary>hideRead clears the read time, for a reader who does not send read receipts.</summary>
     public static MessageDto ToDto(this Message m, bool hideRead = false) =>
-        new(m.Id, m.SenderId, m.ReceiverId, m.Text!, Utc(m.SentUtc), Utc(m.DeliveredUtc), hideRead ? null : Utc(m.ReadUtc), m.DeletedForAll,
+        new(m.Id, m.SenderId, m.ReceiverId, m.Text!, m.SentUtc, m.DeliveredUtc, hideRead ? null : m.ReadUtc, m.DeletedForAll,
             m.File is { } f ? new FileInfoDto(f.Id, f.FileName, f.Size, f.Sha256, f.Status == FileStatus.Ready) : null);
 
     /// <summary>Marks a stored time as UTC, so the client's ToLocalTime is right.</summary>
-    public static DateTime Utc(DateTime t) => DateTime.SpecifyKind(t, DateTimeKind.Utc);
-    public static DateTime? Utc(DateTime? t) => t is { } v ? Utc(v) : null;
+    public static DateTime? Utc(DateTime? t) => t is { } v ? DateTime.SpecifyKind(v, DateTimeKind.Utc) : null;
 }
