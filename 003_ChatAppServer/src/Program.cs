@@ -23,7 +23,8 @@ services.AddHostedService(sp => sp.GetRequiredService<RetentionService>());
 services.AddDbContext<ChatDbContext>((sp, o) =>
     o.UseSqlite($"Data Source={Path.Combine(sp.GetRequiredService<StoragePaths>().Root, "chat.db")}"));
 services.AddScoped<OtpService>();
-services.AddSignalR();
+// One AckDelivered carries up to the 2000 ids that /api/messages/undelivered hands out.
+services.AddSignalR(o => o.MaximumReceiveMessageSize = 128 * 1024);
 
 services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer();
 services.AddOptions<JwtBearerOptions>(JwtBearerDefaults.AuthenticationScheme).Configure<TokenService>((o, tokens) =>

@@ -73,8 +73,9 @@ public class ChatFactory : WebApplicationFactory<Program>
                 o.WebSocketFactory = async (ctx, ct) => await Server.CreateWebSocketClient().ConnectAsync(ctx.Uri, ct);
             }).Build();
         await hub.StartAsync();
-        // An invocation runs only after OnConnectedAsync, so the connection is registered from here.
-        await hub.InvokeAsync("SetAway", false);
+        // An invocation runs only after OnConnectedAsync, so the connection is registered from here;
+        // this one changes nothing, as the client announces nothing once connected.
+        await hub.InvokeAsync("MarkRead", Guid.Empty);
         return hub;
     }
 

@@ -71,10 +71,18 @@ public class MessagingTests(ChatFactory app) : IClassFixture<ChatFactory>
         var a = await PersonAsync("sfa"); var b = await PersonAsync("sfb");
         await using var hubA = await app.HubAsync(a.Token);
         var m = await SendAsync(hubA, b.Me.Id, "while you were out");
+        await app.WithDbAsync(db =>
+        {
+            db.Messages.AddRange(Enumerable.Range(0, 1999).Select(_ => new Data.Message { Id = Guid.NewGuid(), SenderId = a.Me.Id, ReceiverId = b.Me.Id, Text = "more", SentUtc = DateTime.UtcNow }));
+            return db.SaveChangesAsync();
+        });
         var waiting = await b.Http.GetAsync("/api/messages/undelivered").ReadAsync<MessageDto[]>();
-        Assert.Equal(m.Id, waiting.Single().Id);
+        Assert.Equal((2000, m.Id), (waiting.Length, waiting[0].Id));
         await using var hubB = await app.HubAsync(b.Token);
-        await hubB.InvokeAsync("AckDelivered", new[] { m.Id });
+        // All that the route hands out is acknowledged in one call, and the sender hears of it once.
+        var delivered = hubA.Next<ReceiptDto>(HubEvents.MessageStatus);
+        await hubB.InvokeAsync("AckDelivered", waiting.Select(w => w.Id).ToArray());
+        Assert.Equal(2000, (await delivered).MessageIds.Length);
         Assert.Empty(await b.Http.GetAsync("/api/messages/undelivered").ReadAsync<MessageDto[]>());
     }
 
@@ -197,16 +205,22 @@ public class MessagingTests(ChatFactory app) : IClassFixture<ChatFactory>
     [Fact]
     public async Task A_newer_sign_in_connection_pushes_out_the_older_one()
     {
-        var a = await PersonAsync("one");
+        var a = await PersonAsync("one"); var peer = await PersonAsync("onepeer");
         var older = await app.HubAsync(a.Token);
+        await older.InvokeAsync("SetAway", true);
+        await using var hubPeer = await app.HubAsync(peer.Token);
         var kicked = older.Next<string>(HubEvents.ForceLogout);
         var closed = new TaskCompletionSource();
         older.Closed += _ => { closed.TrySetResult(); return Task.CompletedTask; };
+        // The newer connection is the first one again: it clears Away and is announced.
+        var online = hubPeer.Next<PresenceDto>(HubEvents.Presence, p => p.UserId == a.Me.Id);
         var newer = await app.LoginAsync("one");
         await using var hub = await app.HubAsync(newer.Token);
         Assert.Contains("another computer", await kicked);
+        Assert.Equal(Presence.Online, (await online).Presence);
         await closed.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal(HubConnectionState.Connected, hub.State);
+        Assert.Equal(Presence.Online, (await peer.Http.GetAsync($"/api/users/{a.Me.Id}").ReadAsync<UserDto>()).Presence);
     }
 
     [Fact]

@@ -31,6 +31,7 @@ public class ChatHub : Hub
         {
             await Clients.Client(stale.ConnectionId).SendAsync("ForceLogout", "Your account was signed in on another computer.");
             stale.Abort();
+            _tracker.Disconnect(me, stale.ConnectionId);
         }
         // Presence is broadcast only when this is the user's first live connection, so opening
         // more tabs sends no repeat announcement.
@@ -47,12 +48,9 @@ public class ChatHub : Hub
         _log.LogInformation("Disconnected {User} ({Conn})", Context.User.Name(), Context.ConnectionId);
         if (gone)
         {
-            // The last connection has closed: this is when the user was last seen.
-            if (await _db.Users.FindAsync(me) is { } user)
-            {
-                user.LastSeenUtc = DateTime.UtcNow;
-                await _db.SaveChangesAsync();
-            }
+            // The last connection has closed: this is when the user was last seen. A deleted
+            // account's row may already be gone, and then no row is touched.
+            await _db.Users.Where(u => u.Id == me).ExecuteUpdateAsync(s => s.SetProperty(u => u.LastSeenUtc, DateTime.UtcNow));
             await _notifier.BroadcastAsync(me);
         }
         await base.OnDisconnectedAsync(exception);
