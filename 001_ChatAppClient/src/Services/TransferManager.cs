@@ -263,6 +263,7 @@ public sealed class TransferManager
                     else
                         await DownloadAsync(job, vm, cts.Token);
                     Finish(job);
+                    vm.TransferText = null;
                 }
                 finally
                 {
@@ -368,6 +369,7 @@ public sealed class TransferManager
     {
         // One file per download: chunks accumulate here, renamed when complete.
         var partPath = job.LocalPath + ".part";
+        Directory.CreateDirectory(Path.GetDirectoryName(job.LocalPath)!);
         // An existing part file means an earlier attempt got this far; its length is the byte
         // offset to ask the server for.
         long resumeFrom = File.Exists(partPath) ? new FileInfo(partPath).Length : 0;

@@ -499,7 +499,7 @@ public class MainViewModel : ObservableObject, IAsyncDisposable
         if (!await _flushLock.WaitAsync(0)) return;
         try
         {
-            foreach (var item in _outbox.All())
+            while (_outbox.All().FirstOrDefault() is { } item)
             {
                 // Items stay queued in order when the connection drops; the next OnConnectedAsync
                 // flushes them again.
