@@ -202,6 +202,41 @@ public class MessagingTests(ChatFactory app) : IClassFixture<ChatFactory>
         Assert.False(next.IsCompleted);
     }
 
+    private sealed class TabContext(string id) : HubCallerContext
+    {
+        public override string ConnectionId => id;
+        public override string? UserIdentifier => null;
+        public override System.Security.Claims.ClaimsPrincipal? User => null;
+        public override IDictionary<object, object?> Items { get; } = new Dictionary<object, object?>();
+        public override Microsoft.AspNetCore.Http.Features.IFeatureCollection Features { get; } = new Microsoft.AspNetCore.Http.Features.FeatureCollection();
+        public override CancellationToken ConnectionAborted => default;
+        public override void Abort() { }
+    }
+
+    [Fact]
+    public void One_tab_opening_as_another_closes_keeps_online_and_offline_paired()
+    {
+        // Each first connection announces Online and each last disconnect Offline, so the two counts
+        // match when a tab that opens meets one that closes.
+        var tracker = new ChatApp.Server.Services.PresenceTracker();
+        var user = Guid.NewGuid();
+        int online = 0, offline = 0;
+        void Churn(string id)
+        {
+            for (var i = 0; i < 200000; i++)
+            {
+                if (tracker.Connect(user, new TabContext(id))) Interlocked.Increment(ref online);
+                if (tracker.Disconnect(user, id)) Interlocked.Increment(ref offline);
+            }
+        }
+        var other = new Thread(() => Churn("a"));
+        other.Start();
+        Churn("b");
+        other.Join();
+        Assert.Equal(online, offline);
+        Assert.False(tracker.IsOnline(user));
+    }
+
     [Fact]
     public async Task A_newer_sign_in_connection_pushes_out_the_older_one()
     {

@@ -142,13 +142,14 @@ public static class UserEndpoints
         {
             var viewer = await ViewerContext.LoadAsync(db, ctx.User.UserId());
             q = q?.Trim() ?? "";
-            // Queries shorter than two characters return an empty list rather than scanning every
-            // user.
-            if (q.Length < 2) return Results.Ok(Array.Empty<UserDto>());
-
             // Percent and underscore are stripped so user input cannot act as LIKE wildcards; the
             // term is always wrapped as a contains match, e.g. "an_n" becomes "%ann%".
-            string like = "%" + q.Replace("%", "").Replace("_", "") + "%";
+            string term = q.Replace("%", "").Replace("_", "");
+            // Terms shorter than two characters return an empty list rather than scanning every
+            // user.
+            if (term.Length < 2) return Results.Ok(Array.Empty<UserDto>());
+
+            string like = "%" + term + "%";
             // Email is compared exactly against the lowercased query, so stored emails only match
             // if they are kept in lower case.
             string lower = q.ToLowerInvariant();

@@ -47,23 +47,30 @@ public class PresenceTracker
 
 	{
 
-		var entry = _map.GetOrAdd(userId, _ => new Entry());
-
-		// The lock keeps the count check and insert atomic when two tabs connect at once.
-		lock (entry)
-
+		while (true)
 		{
+			var entry = _map.GetOrAdd(userId, _ => new Entry());
 
-			var first = entry.Connections.Count == 0;
+			// The lock keeps the count check and insert atomic when two tabs connect at once.
+			lock (entry)
 
-			entry.Connections[ctx.ConnectionId] = ctx;
+			{
 
-			// A fresh first connection always starts as available, clearing any leftover away
-			// flag.
-			if (first) entry.Away = false;
+				// Disconnect may have removed this entry after GetOrAdd handed it out; a connection
+				// added there would be lost, so start again with the map's current entry.
+				if (!_map.TryGetValue(userId, out var current) || current != entry) continue;
 
-			return first;
+				var first = entry.Connections.Count == 0;
 
+				entry.Connections[ctx.ConnectionId] = ctx;
+
+				// A fresh first connection always starts as available, clearing any leftover away
+				// flag.
+				if (first) entry.Away = false;
+
+				return first;
+
+			}
 		}
 
 	}
