@@ -72,7 +72,9 @@ public partial class App : Application
             try { var me = await Api.GetAsync<MeDto>("/api/me"); StartSession(token, me, minimized); return; }
             // Server's down, not us: don't punish them with a login screen while we wait for it to come back.
             catch (ApiException ex) when (ex.IsNetwork && s.CachedMe is not null) { StartSession(token, s.CachedMe, minimized); return; }
-            catch (ApiException) { TokenStore.Clear(); Api.Configure(s.ServerUrl, null); }
+            // Only a refusal from the server voids the saved sign-in; a server error or no network
+            // keeps it for the next start.
+            catch (ApiException ex) { if (ex.Status < System.Net.HttpStatusCode.InternalServerError) TokenStore.Clear(); Api.Configure(s.ServerUrl, null); }
         }
 
         ShowLogin(null);

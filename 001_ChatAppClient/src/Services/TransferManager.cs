@@ -39,13 +39,12 @@ public sealed class TransferManager
     }
 
     /// <summary>
-    /// The dictionary is saved outside the lock, so a concurrent download finishing may be written
-    /// in the same save.
+    /// The dictionary is saved under the lock, so a download finishing at the same time is either
+    /// cleared with the rest or added after the save.
     /// </summary>
     public void ClearDownloadHistory()
     {
-        lock (_gate) _downloads.Clear();
-        JsonFile.Save(_downloadsFile, _downloads);
+        lock (_gate) { _downloads.Clear(); JsonFile.Save(_downloadsFile, _downloads); }
     }
 
     public MessageViewModel? Find(Guid messageId)
@@ -441,8 +440,7 @@ public sealed class TransferManager
         TryDelete(job.LocalPath);
         File.Move(partPath, job.LocalPath);
         vm.LocalPath = job.LocalPath;
-        lock (_gate) _downloads[job.FileId!.Value] = job.LocalPath;
-        JsonFile.Save(_downloadsFile, _downloads);
+        lock (_gate) { _downloads[job.FileId!.Value] = job.LocalPath; JsonFile.Save(_downloadsFile, _downloads); }
         DownloadCompleted?.Invoke(vm);
 
         // An empty message id marks a forwarded copy; its server file is removed once saved
@@ -512,10 +510,9 @@ public sealed class TransferManager
     private void SaveJobs()
     {
         List<TransferJob> snapshot;
-        // Copied under the lock so the file is written without holding it while other threads
-        // change the list.
-        lock (_gate) snapshot = [.. _jobs];
-        JsonFile.Save(_jobsFile, snapshot);
+        // Copied and written under the lock, so two transfers finishing at once neither share the
+        // temporary file nor leave the older list on disk.
+        lock (_gate) { snapshot = [.. _jobs]; JsonFile.Save(_jobsFile, snapshot); }
     }
 
     private sealed class FatalTransferException(string message) : Exception(message);

@@ -36,7 +36,7 @@ public class MessageViewModel : ObservableObject
     public MessageState State
     {
         get => _state;
-        set { if (Set(ref _state, value)) Raise(nameof(StateGlyph), nameof(StateTooltip), nameof(IsRead)); }
+        set { if (Set(ref _state, value)) Raise(nameof(StateGlyph), nameof(StateTooltip), nameof(IsRead), nameof(CanOpen)); }
     }
 
     public bool IsRead => State == MessageState.Read;

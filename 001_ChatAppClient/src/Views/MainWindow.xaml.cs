@@ -474,9 +474,9 @@ public partial class MainWindow : Window
             e.CancelCommand();
             var image = Clipboard.GetImage();
             if (image == null) return;
-            // The timestamp with seconds in the name keeps pastes in different seconds from
-            // overwriting each other. Two pastes within the same second reuse one path.
-            var path = Path.Combine(AppPaths.CacheDir, $"Screenshot {DateTime.Now:yyyy-MM-dd HHmmss}.png");
+            // The timestamp with seconds in the name keeps pastes in different seconds apart; two
+            // pastes within the same second get "(1)", "(2)", … so neither overwrites the other.
+            var path = TransferManager.UniquePath(Path.Combine(AppPaths.CacheDir, $"Screenshot {DateTime.Now:yyyy-MM-dd HHmmss}.png"));
             // The stream is closed before sending so the file is complete and not locked when the
             // transfer opens it.
             using (var stream = File.Create(path))
