@@ -118,7 +118,7 @@ public class MainViewModel : ObservableObject, IAsyncDisposable
     public string ConnectionText { get => _connectionText; private set { if (Set(ref _connectionText, value)) Raise(nameof(MyStatusText)); } }
 
     // Filled from /api/limits once connected; defaults keep the UI usable before then.
-    private ServerLimits _limits = new(3L * 1024 * 1024 * 1024, 4000, [], 30, 60);
+    private ServerLimits _limits = new(Limits.AbsoluteMaxFileSize, Limits.AbsoluteMaxMessageLength, [], 30, 60);
     public ServerLimits ServerLimits => _limits;
     public int MaxMessageLength => _limits.MaxMessageLength;
 

@@ -208,7 +208,7 @@ public static class MessageEndpoints
                 FileName = name,
                 Size = r.Size,
                 Sha256 = r.Sha256.ToUpperInvariant(),
-                ChunkSize = 4 * 1024 * 1024,
+                ChunkSize = Limits.ChunkSize,
                 Iv = System.Security.Cryptography.RandomNumberGenerator.GetBytes(16),
                 CreatedUtc = DateTime.UtcNow,
                 Status = FileStatus.Uploading,

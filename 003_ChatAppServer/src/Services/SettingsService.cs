@@ -7,17 +7,17 @@ namespace ChatApp.Server.Services;
 public class SettingsService
 {
     IServiceScopeFactory _scopes;
-    AdminSettings _current = new(3072, 30, 0, "", 4000, 60);
+    AdminSettings _current = new(3072, 30, 0, "", Limits.AbsoluteMaxMessageLength, 60);
 
     public SettingsService(IServiceScopeFactory scopes) { _scopes = scopes; }
 
     public AdminSettings Current => _current;
 
     /// <summary>
-    /// 3221225472 bytes is 3072 MB, the same ceiling Normalize puts on MaxFileSizeMB; the 1024L
-    /// factors keep the multiplication in long so large MB values cannot overflow int.
+    /// Limits.AbsoluteMaxFileSize is 3072 MB, the same ceiling Normalize puts on MaxFileSizeMB; the
+    /// 1024L factors keep the multiplication in long so large MB values cannot overflow int.
     /// </summary>
-    public long MaxFileSizeBytes => Math.Min(3221225472L, _current.MaxFileSizeMB * 1024L * 1024L);
+    public long MaxFileSizeBytes => Math.Min(Limits.AbsoluteMaxFileSize, _current.MaxFileSizeMB * 1024L * 1024L);
 
     /// <summary>
     /// Accepts ".exe, PDF;zip" and yields ".exe", ".pdf", ".zip": any mix of comma, semicolon or
@@ -81,7 +81,7 @@ public class SettingsService
         MaxFileSizeMB = Math.Clamp(s.MaxFileSizeMB, 1, 3072),
         RetentionDays = Math.Clamp(s.RetentionDays, 1, 3650),
         MessageRetentionDays = Math.Clamp(s.MessageRetentionDays, 0, 36500),
-        MaxMessageLength = Math.Clamp(s.MaxMessageLength, 1, 4000),
+        MaxMessageLength = Math.Clamp(s.MaxMessageLength, 1, Limits.AbsoluteMaxMessageLength),
         DeleteForAllMinutes = Math.Clamp(s.DeleteForAllMinutes, 0, 100000),
         BlockedExtensions = s.BlockedExtensions?.Trim() ?? "",
     };
