@@ -396,15 +396,13 @@ public sealed class TransferManager
         await using (var fs = new FileStream(partPath, resumeFrom == 0 ? FileMode.Create : FileMode.Append, FileAccess.Write))
         {
             var buffer = new byte[128 * 1024];
-            long received = resumeFrom;
-            var meter = new SpeedMeter(job.Size, received);
+            var meter = new SpeedMeter(job.Size, resumeFrom);
             Report(vm, meter, "Receiving");
             while (true)
             {
                 var n = await stream.ReadAsync(buffer, ct);
                 if (n == 0) break;
                 await fs.WriteAsync(buffer.AsMemory(0, n), ct);
-                received += n;
                 meter.Add(n);
                 Report(vm, meter, "Receiving");
             }
@@ -454,8 +452,7 @@ public sealed class TransferManager
 
     private async Task ThrowForStatus(HttpResponseMessage res)
     {
-        var ex = await _api.ToException(res);
-        throw ex;
+        throw await _api.ToException(res);
     }
 
     private static void Report(MessageViewModel vm, SpeedMeter m, string verb)
@@ -509,10 +506,9 @@ public sealed class TransferManager
 
     private void SaveJobs()
     {
-        List<TransferJob> snapshot;
-        // Copied and written under the lock, so two transfers finishing at once neither share the
-        // temporary file nor leave the older list on disk.
-        lock (_gate) { snapshot = [.. _jobs]; JsonFile.Save(_jobsFile, snapshot); }
+        // Written under the lock, so two transfers finishing at once neither share the temporary
+        // file nor leave the older list on disk.
+        lock (_gate) JsonFile.Save(_jobsFile, _jobs);
     }
 
     private sealed class FatalTransferException(string message) : Exception(message);

@@ -57,7 +57,7 @@ public static class UserEndpoints
 
         me.MapPost("/password", async (ChangePasswordRequest r, HttpContext ctx, ChatDbContext db) =>
         {
-            var u = await db.Users.FindAsync(ctx.User.UserId())!;
+            var u = await db.Users.FindAsync(ctx.User.UserId());
             // A null current password is checked as an empty string, so it fails verification
             // instead of throwing.
             if (!PasswordHasher.Verify(r.CurrentPassword ?? "", u!.PasswordHash))
